@@ -68,7 +68,7 @@ static class BrowserLauncher
             // its SHA-256 hash, with each byte written as two letters from 'a' to 'p', high nibble
             // first. For example, byte 0x3A becomes "dk". This gives 32 letters, which must equal
             // ExtensionId.
-            string id = string.Concat(SHA256.HashData(key)[..16].SelectMany(b =>
+            string id = string.Concat(SHA256.HashData(key).Take(16).SelectMany(b =>
                 new[] { alphabet[b >> 4], alphabet[b & 15] }));
             if (id != ExtensionId) throw new InvalidOperationException("浏览器连接组件校验失败。");
         }

@@ -280,7 +280,7 @@ internal sealed class MainForm : Form
     {
         if (m.Msg == 0x83) { m.Result = nint.Zero; return; }
         if (m.Msg == 0x0085) { m.Result = nint.Zero; return; }
-        if (m.Msg == 0x0086) m.LParam = new nint(-1);
+        if (m.Msg == 0x0086) m.LParam = (nint)(-1);
         base.WndProc(ref m);
         if (m.Msg != 0x0084 || WindowState != FormWindowState.Normal || (int)m.Result != 1) return;
         // LParam packs screen coordinates as two 16-bit halves. Casting each half to short keeps
@@ -296,7 +296,7 @@ internal sealed class MainForm : Form
         int x = left ? top ? 13 : bottom ? 16 : 10
             : right ? top ? 14 : bottom ? 17 : 11
             : top ? 12 : bottom ? 15 : 1;
-        m.Result = new nint(x);
+        m.Result = (nint)x;
     }
 
     /// <summary>

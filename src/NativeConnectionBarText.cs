@@ -580,17 +580,17 @@ internal static class NativeConnectionBarText
             // 覆盖层不可成为焦点，也不响应命中、激活或鼠标消息。
             if (message.Msg == 0x0084)
             {
-                message.Result = -1;
+                message.Result = (nint)(-1);
                 return;
             }
             if (message.Msg == 0x0021)
             {
-                message.Result = 3;
+                message.Result = (nint)3;
                 return;
             }
             if (message.Msg == 0x0014)
             {
-                message.Result = 1;
+                message.Result = (nint)1;
                 return;
             }
             // Fills the whole client area with the sampled colour, then draws the text with a

@@ -344,7 +344,7 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
             message.Result = nint.Zero;
             return;
         }
-        if (message.Msg == 0x0086) message.LParam = new nint(-1);
+        if (message.Msg == 0x0086) message.LParam = (nint)(-1);
         // A system command whose value, with its low four bits masked off, equals 0xF030 becomes
         // full screen instead of default handling.
         if (message.Msg == 0x0112 && (message.WParam.ToInt64() & 0xFFF0) == 0xF030)
@@ -356,7 +356,7 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
         base.WndProc(ref message);
         // Edges are added only when the base result is 1 and the window is in windowed, normal
         // state, so full screen and maximised windows get no resize zones.
-        if (message.Msg != 0x0084 || message.Result != 1 || fullScreen ||
+        if (message.Msg != 0x0084 || (int)message.Result != 1 || fullScreen ||
             WindowState != FormWindowState.Normal) return;
         var location = message.LParam.ToInt64();
         // Coordinates are unpacked as signed 16-bit halves, so negative screen positions on
@@ -370,7 +370,7 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
         var bottom = point.Y >= ClientSize.Height - Padding.Bottom;
         // Corners are matched before single edges, so a point that is both left and top gets 13
         // rather than 10.
-        message.Result = (left, top, right, bottom, true) switch
+        message.Result = (nint)((left, top, right, bottom, true) switch
         {
             (true, true, _, _, _) => 13,
             (_, true, true, _, _) => 14,
@@ -381,7 +381,7 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
             (_, true, _, _, _) => 12,
             (_, _, _, true, _) => 15,
             _ => 1
-        };
+        });
     }
 
     protected override void OnLoad(EventArgs e)
@@ -525,8 +525,8 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
                 $"bytes={Interlocked.Read(in attempt.LocalBytesSent)}/{Interlocked.Read(in attempt.RelayBytesReceived)} " +
                 $"relayReadyMs={attempt.RelayReadyMilliseconds} tlsVerifiedMs={attempt.TlsVerifiedMilliseconds} " +
                 $"desktopRevealedMs={desktopRevealedMilliseconds} " +
-                $"heartbeatCount={round.Count} heartbeatMedianMs={round.MedianMs} " +
-                $"heartbeatP95Ms={round.P95Ms} heartbeatMaxMs={round.MaxMs} " +
+                $"heartbeatCount={round.Samples} heartbeatMedianMs={round.MedianMs} " +
+                $"heartbeatP95Ms={round.P95Ms} heartbeatMaxMs={round.MaximumMs} " +
                 $"nativeWrites={Interlocked.Read(in attempt.NativeWriteCount)} nativeWriteUs={Interlocked.Read(in attempt.NativeWriteMicroseconds)} " +
                 $"nativeWriteMaxUs={Interlocked.Read(in attempt.NativeWriteMaxMicroseconds)} nativeWriteSlow16Ms={Interlocked.Read(in attempt.NativeWriteSlowCount)} " +
                 $"sendLockMaxUs={Interlocked.Read(in attempt.SendLockMaxMicroseconds)} socketSendMaxUs={Interlocked.Read(in attempt.SocketSendMaxMicroseconds)}{Environment.NewLine}";

@@ -80,7 +80,7 @@ public sealed class PlatformClient : IDisposable
                 _ => response.StatusCode switch {
                     System.Net.HttpStatusCode.Unauthorized => "账号或密码错误，或登录已失效。",
                     System.Net.HttpStatusCode.Forbidden => "无操作权限或未分配云电脑。",
-                    System.Net.HttpStatusCode.Locked => "连接已锁定，请联系管理员。",
+                    (System.Net.HttpStatusCode)423 => "连接已锁定，请联系管理员。",
                     (System.Net.HttpStatusCode)429 => "操作频繁，请稍后重试。",
                     System.Net.HttpStatusCode.NotFound => "功能未开放，请联系管理员。",
                     _ => "服务不可用，请稍后重试。" } };

@@ -30,7 +30,7 @@ internal static class Program
         try
         {
             if (ReadMetadata("CloudDesktopBrowserShell") == "WebView2" || args.Contains("--legacy-preview")) { using var platform = new PlatformClient(url ?? "https://203.0.113.10/api"); Application.Run(new BrowserForm(platform)); }
-            else if (args.Length > 0 && args[0] == "chrome-extension://EXTENSION_ID/") { using var bridge = new NativeBrowserBridge(url ?? "https://203.0.113.10/api"); bridge.Run(); }
+            else if (args.Length > 0 && args[0] == $"chrome-extension://{BrowserLauncher.ExtensionId}/") { using var bridge = new NativeBrowserBridge(url ?? "https://203.0.113.10/api"); bridge.Run(); }
             else BrowserLauncher.Launch();
         }
         catch (Exception)

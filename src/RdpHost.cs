@@ -8,7 +8,6 @@
  */
 using System.Globalization;
 using System.Runtime.InteropServices;
-using CloudDesktop.Client.Ui;
 
 namespace CloudDesktop.Client;
 
