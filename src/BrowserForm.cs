@@ -36,15 +36,18 @@ internal sealed class BrowserForm : Form
         var bar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Ui.Card };
         address.AccessibleName = "地址栏";
         address.MaxLength = 2048;
-        address.SetBounds(12, 10, 640, 26);
-        address.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right;
-        go.SetBounds(660, 8, 72, 30);
-        go.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         status.AutoSize = false;
         status.AutoEllipsis = true;
         status.TextAlign = ContentAlignment.MiddleLeft;
-        status.SetBounds(740, 8, 348, 30);
-        status.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        // The status line takes the right 300 pixels, the go button sits left of it and the
+        // address box fills the rest.
+        bar.Resize += (_, _) =>
+        {
+            int right = bar.ClientSize.Width;
+            status.SetBounds(right - 310, 8, 300, 30);
+            go.SetBounds(right - 390, 8, 72, 30);
+            address.SetBounds(12, 10, Math.Max(100, right - 410), 26);
+        };
         bar.Controls.AddRange([address, go, status]);
         // The fill view is added before the bar so the bar takes the top edge first.
         Controls.Add(view);
@@ -153,6 +156,6 @@ internal sealed class BrowserForm : Form
         var home = new Uri(BrowserLauncher.Home);
         string url = $"{home.Scheme}://{home.Host}/search?q={Uri.EscapeDataString(text)}&hl=zh-CN";
         if (!view.IsDisposed && view.CoreWebView2 is { } core) core.Navigate(url);
-        else status.Text = "未找到公司入口，浏览器组件不可用，无法搜索。";
+        else status.Text = "浏览器组件不可用，无法搜索。";
     }
 }

@@ -60,7 +60,9 @@ sealed class NativeNetworkPath : IDisposable
         socket.Options.Proxy = null;
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         if (timeout is { } limit) deadline.CancelAfter(limit);
-        await socket.ConnectAsync(uri, deadline.Token);
+        // As in NativePathSelection.Open, the wait ends with the token even if the handshake
+        // does not.
+        await socket.ConnectAsync(uri, deadline.Token).WaitAsync(deadline.Token);
     }
 
     public void Dispose()

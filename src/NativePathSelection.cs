@@ -77,7 +77,9 @@ static class NativePathSelection
             {
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
                 timeout.CancelAfter(TimeSpan.FromSeconds(3));
-                await socket.ConnectAsync(address, timeout.Token);
+                // WaitAsync ends the wait even where the handshake ignores the token (Mono's
+                // socket does while it waits for the upgrade response); Dispose below drops it.
+                await socket.ConnectAsync(address, timeout.Token).WaitAsync(timeout.Token);
             }
             return socket;
         }

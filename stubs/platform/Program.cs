@@ -239,7 +239,7 @@ static class Program
             var account = session.Account;
             var record = account.Desktop;
             if (!body.TryGetProperty("confirmed", out var confirmed) || confirmed.ValueKind != JsonValueKind.True) return Err(400, "restart-confirmation-required");
-            if (Str(body, "desktopId") != (string?)record["desktopId"] || !body.TryGetProperty("epoch", out var epoch) || !epoch.TryGetInt64(out var value) || value != Epoch(account))
+            if (Str(body, "desktopId") != (string?)record["desktopId"] || !body.TryGetProperty("epoch", out var epoch) || epoch.ValueKind != JsonValueKind.Number || !epoch.TryGetInt64(out var value) || value != Epoch(account))
                 return Err(409, "restart-assignment-changed");
             if (!Flag(account, "canRestart")) return Err(403, "restart-disabled");
             if (Flag(account, "locked")) return Err(423, "desktop-locked");

@@ -62,7 +62,8 @@ sealed class RemoteDesktop
             if ((request[1] & 0xF0) != 0xE0) return;
             await stream.WriteAsync(ConnectionConfirm);
             using var tls = new SslStream(stream);
-            await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate, EnabledSslProtocols = SslProtocols.Tls12 });
+            // No resumption: every handshake must carry the Certificate message the client pins.
+            await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate, EnabledSslProtocols = SslProtocols.Tls12, AllowTlsResume = false });
             var buffer = new byte[16384];
             int read;
             while ((read = await tls.ReadAsync(buffer)) > 0) await tls.WriteAsync(buffer.AsMemory(0, read));
