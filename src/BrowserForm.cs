@@ -80,8 +80,9 @@ internal sealed class BrowserForm : Form
             if (IsDisposed) return;
             view.CoreWebView2.Navigate(BrowserLauncher.Home);
         }
-        catch (Exception) when (!IsDisposed)
+        catch (Exception)
         {
+            if (IsDisposed) return;
             var note = Ui.Label("浏览器组件不可用，可在地址栏输入公司口令进入工作桌面。", 11, Ui.Muted);
             note.AutoSize = false;
             note.Dock = DockStyle.Fill;

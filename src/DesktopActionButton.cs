@@ -40,7 +40,7 @@ sealed class DesktopActionButton : Button
         // path.
         graphics.Clear(Parent?.BackColor ?? Ui.Card);
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        float scale = DeviceDpi / 96f;
+        float scale = this.ScreenDpi / 96f;
         // The half-pixel inset, scaled, keeps a border pen that is `scale` wide inside the client
         // area. At 144 DPI, scale is 1.5.
         RectangleF rectangle = new(0.5f * scale, 0.5f * scale,

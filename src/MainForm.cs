@@ -288,7 +288,7 @@ internal sealed class MainForm : Form
         var point = PointToClient(new Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16)));
         // The width of the border band grows with DPI and is never below 4 pixels. At 96 DPI it is
         // 5; at 144 DPI it is 144*5/96 = 7.
-        int handle = Math.Max(4, DeviceDpi * 5 / 96);
+        int handle = Math.Max(4, this.ScreenDpi * 5 / 96);
         bool left = point.X < handle, right = point.X >= ClientSize.Width - handle;
         bool top = point.Y < handle, bottom = point.Y >= ClientSize.Height - handle;
         // Corners are tested before plain edges, so a point within the band on both the left and

@@ -17,10 +17,10 @@ internal sealed class PlatformStatusBar : Control
     /// </summary>
     internal void SessionChanged(){if(IsDisposed)return;summary=platform.SignedIn?"已登录":"未登录";indicator=platform.SignedIn?Color.FromArgb(47,193,166):Color.Gray;AccessibleName=summary;tip.SetToolTip(this,"账号登录状态。顶部网速仅统计当前连接的实际流量，不额外测速。");Invalidate();}
     /// <summary>
-    /// Sizes scale with DeviceDpi/96. Rings 10 to 6 are painted at alpha 7 and stack into a soft
+    /// Sizes scale with the screen DPI/96. Rings 10 to 6 are painted at alpha 7 and stack into a soft
     /// halo, and ring 5 is the solid dot. The text starts 38 scaled pixels from the left, and its
     /// width never goes negative.
     /// </summary>
-    protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;using var pen=new Pen(Ui.Border);e.Graphics.DrawLine(pen,0,0,Width,0);float scale=DeviceDpi/96f,size=20f*scale,y=Height/2f;for(int ring=10;ring>=5;ring--){using var brush=new SolidBrush(ring==5?indicator:Color.FromArgb(7,indicator));float radius=ring*scale;e.Graphics.FillEllipse(brush,size-radius,y-radius,2*radius,2*radius);}int left=(int)(38*scale);TextRenderer.DrawText(e.Graphics,summary,Font,new Rectangle(left,0,Math.Max(0,Width-left-8),Height),Ui.Muted,TextFormatFlags.VerticalCenter|TextFormatFlags.SingleLine);}
+    protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);e.Graphics.SmoothingMode=System.Drawing.Drawing2D.SmoothingMode.AntiAlias;using var pen=new Pen(Ui.Border);e.Graphics.DrawLine(pen,0,0,Width,0);float scale=this.ScreenDpi/96f,size=20f*scale,y=Height/2f;for(int ring=10;ring>=5;ring--){using var brush=new SolidBrush(ring==5?indicator:Color.FromArgb(7,indicator));float radius=ring*scale;e.Graphics.FillEllipse(brush,size-radius,y-radius,2*radius,2*radius);}int left=(int)(38*scale);TextRenderer.DrawText(e.Graphics,summary,Font,new Rectangle(left,0,Math.Max(0,Width-left-8),Height),Ui.Muted,TextFormatFlags.VerticalCenter|TextFormatFlags.SingleLine);}
     protected override void Dispose(bool disposing){if(disposing)tip.Dispose();base.Dispose(disposing);}
 }

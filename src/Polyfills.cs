@@ -158,6 +158,18 @@ namespace CloudDesktop.Client
             public static int Size => IntPtr.Size;
         }
 
+        extension(Control control)
+        {
+            /// <summary>
+            /// Stands in for Control.DeviceDpi, which Mono's Windows Forms lacks (calling it throws
+            /// MissingMethodException), so the first commit's three callers were pointed here.
+            /// </summary>
+            public int ScreenDpi
+            {
+                get { using var graphics = control.CreateGraphics(); return (int)graphics.DpiX; }
+            }
+        }
+
         extension(Path)
         {
             public static string GetFullPath(string path, string basePath) => Path.GetFullPath(Path.Combine(basePath, path));
