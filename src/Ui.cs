@@ -2,8 +2,8 @@
  * Shared look of every window: a seven-colour palette per theme and factories for the labels,
  * buttons and text boxes the forms build. The palette properties always return the current
  * theme's colours, so controls built later pick up a theme change. ApplyTheme switches the palette
- * and recolours controls that already exist by swapping each palette colour for the colour of the
- * same name in the new theme. That mapping works only because no colour appears twice across the
+ * and recolours controls that already exist, and those that join them later, by swapping each
+ * palette colour for the colour of the same name in the new theme. That mapping works only because no colour appears twice across the
  * palettes.
  */
 using System.Drawing.Drawing2D;
@@ -118,7 +118,13 @@ static class Ui
         if (Map(control.ForeColor) is var fore && fore != control.ForeColor) control.ForeColor = fore;
         foreach (Control child in control.Controls) Recolor(child);
         control.Invalidate();
+        // A control that joins the tree later, such as a page panel that was detached while the
+        // theme changed, is brought up to date as it joins. Removing first keeps one subscription.
+        control.ControlAdded -= Joined;
+        control.ControlAdded += Joined;
     }
+
+    private static void Joined(object? sender, ControlEventArgs e) => Recolor(e.Control);
 
     private static Color Map(Color color)
     {
