@@ -1,6 +1,6 @@
 // Stand-in for the company's cloud-desktop platform: a plain, small working replacement written from
 // the client's calls (src/PlatformClient.cs, src/MainForm.cs, src/NativeRelay.cs). It serves the HTTP
-// routes and the two WebSockets described in /tmp/protocol.md. data.json (or the file named by
+// routes and the two WebSockets (main and short route) that NativeRelay and NativePathSelection use. data.json (or the file named by
 // CD_PLATFORM_DATA) is read at start; every later change is kept in memory only.
 using System.Buffers.Text;
 using System.Net.Sockets;
