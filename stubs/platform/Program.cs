@@ -1,7 +1,7 @@
 // Stand-in for the company's cloud-desktop platform: a plain, small working replacement written from
 // the client's calls (src/PlatformClient.cs, src/MainForm.cs, src/NativeRelay.cs). It serves the HTTP
-// routes and the two WebSockets (main and short route) that NativeRelay and NativePathSelection use. data.json (or the file named by
-// CD_PLATFORM_DATA) is read at start; every later change is kept in memory only.
+// routes and the two WebSockets (main and short route) that NativeRelay and NativePathSelection use.
+// data.json (or the file named by CD_PLATFORM_DATA) is read at start; later changes stay in memory.
 using System.Buffers.Text;
 using System.Net.Sockets;
 using System.Net.WebSockets;
