@@ -48,7 +48,7 @@ static class BrowserLauncher
                 string value2 = suffix.GetString() ?? "";
                 // The suffix must be 1 to 40 letters, digits, '_' or '-', so it always stays a
                 // single folder name with no separators or dots.
-                if (!Regex.IsMatch(value2, "^[A-Za-z0-9_-]{1,40}$")) throw new InvalidOperationException("诊断目录配置无效。");
+                if (!Regex.IsMatch(value2, "^[A-Za-z0-9_-]{1,40}\\z")) throw new InvalidOperationException("诊断目录配置无效。");
                 profile = "BrowserProfile-" + value2;
             }
         }
