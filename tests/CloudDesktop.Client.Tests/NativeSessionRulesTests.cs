@@ -65,7 +65,7 @@ public class NativeSessionRulesTests
         foreach (var error in new Exception[]
         {
             new IOException(), new HttpRequestException(), new SocketException(), new WebSocketException(), new TimeoutException(), new TaskCanceledException(),
-            new PlatformException(408, null, ""), new PlatformException(504, null, ""), new IOException("", new NativeConnectionException("NETWORK_TIMEOUT")),
+            new PlatformException(408, null, ""), new PlatformException(504, null, ""), new NativeConnectionException("NETWORK_TIMEOUT"), new NativeSocketClosedException("DISCONNECTED"),
         })
             Assert.True(!NativeRecovery.Terminal(error) && NativeRecovery.Retryable(error), error.ToString());
         Assert.False(NativeRecovery.Terminal(new InvalidOperationException()) || NativeRecovery.Retryable(new InvalidOperationException()));
