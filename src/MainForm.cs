@@ -407,7 +407,8 @@ internal sealed class MainForm : Form
                     using var brush = new SolidBrush(Ui.Blue);
                     e.Graphics.FillRectangle(brush, 0, 0, 3, button.Height);
                 };
-            button.Font = new Font("Microsoft YaHei UI", 8.5f);
+            var labelFont = new Font("Microsoft YaHei UI", 8.5f);
+            button.Font = labelFont;
             button.TextAlign = ContentAlignment.BottomCenter;
             button.Padding = new Padding(0, 0, 0, 5);
             button.ForeColor = name == section ? Ui.Blue : Ui.Muted;
@@ -419,7 +420,7 @@ internal sealed class MainForm : Form
                 new Rectangle(0, 5, button.Width, 29),
                 button.ForeColor,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            button.Disposed += (_, _) => iconFont.Dispose();
+            button.Disposed += (_, _) => { iconFont.Dispose(); labelFont.Dispose(); };
             side.Controls.Add(button);
             y += 66;
         }
@@ -623,7 +624,8 @@ internal sealed class MainForm : Form
 
     /// <summary>
     /// Does nothing while busy, locked or already restarting. It asks for confirmation, with Cancel
-    /// as the default button, and sends the desktop id and connection epoch. In finally, `busy` is
+    /// as the default button and `busy` already set so that a poll cannot start a refresh under
+    /// it, and sends the desktop id and connection epoch. In finally, `busy` is
     /// cleared before RefreshDesktop runs, because RefreshDesktop returns at once while it is set.
     /// </summary>
     private async Task RestartDesktop()
@@ -632,11 +634,11 @@ internal sealed class MainForm : Form
         string desktopId = Value("desktopId", "");
         string name = Value("alias", "工作桌面");
         long epoch = desktop.GetProperty("connectionEpoch").GetInt64();
+        busy = true;
         if (MessageBox.Show(this,
                 "确认重启「" + name + "」吗？\n\n请先保存文件。重启会断开当前连接，未保存的内容可能丢失。\n只会重启当前分配给你的这台云电脑。",
                 "重启云电脑", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning,
-                MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
-        busy = true;
+                MessageBoxDefaultButton.Button2) != DialogResult.OK) { busy = false; return; }
         try
         {
             var result = await platform.Call("/client/restart", new
@@ -773,7 +775,8 @@ internal sealed class MainForm : Form
 
         // The connect button needs the literal JSON true in nativeRdpAvailable; a string "true"
         // does not count.
-        bool nativePath = desktop.TryGetProperty("nativeRdpAvailable", out var native) &&
+        bool nativePath = desktop.ValueKind == JsonValueKind.Object &&
+            desktop.TryGetProperty("nativeRdpAvailable", out var native) &&
             native.ValueKind == JsonValueKind.True;
         var networkMenu = CreateConnectionMenu();
         var connect = new DesktopActionButton("连接", true, true);
@@ -984,8 +987,15 @@ internal sealed class MainForm : Form
             item.Size = new Size(254, 54);
             item.Click += async (_, _) =>
             {
+                string previous = preferences.ConnectionPath;
                 preferences.ConnectionPath = mode;
-                preferences.Save();
+                try { preferences.Save(); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    preferences.ConnectionPath = previous;
+                    SetNotice("连接方式未保存，请重试。", true);
+                    return;
+                }
                 foreach (ToolStripMenuItem other in paths.Items) other.Checked = other == item;
                 if (remote is { IsDisposed: false })
                     SetNotice("连接方式已保存，下次连接时生效。");

@@ -400,17 +400,17 @@ internal static class NativeConnectionBarText
             {
                 label = new TextWindow(bar);
             }
-            // 背景色取自标题条中部像素，文字颜色再按其亮度选择，避免失去反差。
+            // 背景色取自标签左侧的标题条像素，文字颜色再按其亮度选择，避免失去反差。
             var color = 0x202020u;
             var dc = GetDC(bar);
             if (dc != IntPtr.Zero)
             {
                 try
                 {
-                    // Samples the bar's horizontal centre three pixels above its bottom, clamped
-                    // to row 0. An all-ones result is GetPixel's failure value and keeps the dark
-                    // default.
-                    var sample = GetPixel(dc, width / 2, Math.Max(0, height - 3));
+                    // Samples the bar three pixels left of the label, between it and any left
+                    // toolbar, three pixels above its bottom, clamped to row 0. An all-ones result
+                    // is GetPixel's failure value and keeps the dark default.
+                    var sample = GetPixel(dc, margin - 3, Math.Max(0, height - 3));
                     if (sample != uint.MaxValue)
                     {
                         color = sample;

@@ -355,8 +355,8 @@ sealed class NativeRelay : IDisposable
         var informUi=!stop.IsCancellationRequested;
         Dispose();
         // The remaining tasks are awaited so their errors are observed. A failure with no recorded
-        // reason becomes TRANSPORT_CLOSED.
-        try { await Task.WhenAll(inbound,outbound,heartbeat,authorization); } catch { if(EndReason.Length==0)EndReason="TRANSPORT_CLOSED"; }
+        // reason becomes TRANSPORT_CLOSED; the cancellation Dispose caused is not a failure.
+        try { await Task.WhenAll(inbound,outbound,heartbeat,authorization); } catch(Exception error) { if(error is not OperationCanceledException && EndReason.Length==0)EndReason="TRANSPORT_CLOSED"; }
         if(informUi)Ended?.Invoke(EndReason.Length>0 ? EndReason : "DISCONNECTED");
         }
         catch(OperationCanceledException){ if(!stop.IsCancellationRequested && !LocalClientAccepted)EndReason="RDP_CLIENT_DID_NOT_CONNECT"; }

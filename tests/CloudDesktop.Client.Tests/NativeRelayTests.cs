@@ -114,6 +114,15 @@ public class NativeRelayTests(SharedStandIn platform) : IClassFixture<SharedStan
             Assert.Equal("AUTHORIZATION_REVOKED", await ended.Within());
             Assert.Equal("AUTHORIZATION_REVOKED", relay.EndReason);
         }
+        // The local client closing is a normal end, not a transport failure.
+        (client, relay) = await Open("lisi", "兼容中转");
+        ended = Ended(relay);
+        using (client)
+        using (relay)
+        {
+            using (var desktop = new TcpClient()) await desktop.ConnectAsync(IPAddress.Loopback, relay.Port);
+            Assert.Equal("DISCONNECTED", await ended.Within());
+        }
     }
 
     /// <summary>A platform the test plays, with a client signed in to it.</summary>
