@@ -52,8 +52,7 @@ abstract class DesktopSessionForm : Form
     protected DesktopSessionForm(string title, bool startFullScreen)
     {
         Text = title;
-        Icon? icon = Program.InstalledIcon;
-        if (icon != null) Icon = icon;
+        if (Program.InstalledIcon is { } icon) Icon = icon;
         ClientSize = new(1280, 800);
         MinimumSize = new(640, 480);
         StartPosition = FormStartPosition.CenterParent;

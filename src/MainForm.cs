@@ -103,7 +103,7 @@ internal sealed class MainForm : Form
         platform = client;
         if (Program.InstalledIcon is { } installedIcon)
             Icon = installedIcon;
-        Text = "Chrome";
+        Text = Program.Caption;
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Ui.Background;
         Font = new Font("Microsoft YaHei UI", 10);

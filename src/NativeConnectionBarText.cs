@@ -361,7 +361,7 @@ internal static class NativeConnectionBarText
             }
             // The minimum margin is the larger of three bar heights and dpi pixels. For example, a
             // 22-pixel bar at 120 dpi gives max(66, 120) = 120.
-            var margin = Math.Max(height * 3, (int)Math.Ceiling(96.0 * dpi / 96.0));
+            var margin = Math.Max(height * 3, (int)dpi);
             if (GetWindowRect(bar, out var screen))
             {
                 // Only visible direct toolbar children count; their screen rectangles are

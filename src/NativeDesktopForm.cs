@@ -370,16 +370,16 @@ internal sealed class NativeDesktopForm : DesktopSessionForm
         var bottom = point.Y >= ClientSize.Height - Padding.Bottom;
         // Corners are matched before single edges, so a point that is both left and top gets 13
         // rather than 10.
-        message.Result = (nint)((left, top, right, bottom, true) switch
+        message.Result = (nint)((left, top, right, bottom) switch
         {
-            (true, true, _, _, _) => 13,
-            (_, true, true, _, _) => 14,
-            (true, _, _, true, _) => 16,
-            (_, _, true, true, _) => 17,
-            (true, _, _, _, _) => 10,
-            (_, _, true, _, _) => 11,
-            (_, true, _, _, _) => 12,
-            (_, _, _, true, _) => 15,
+            (true, true, _, _) => 13,
+            (_, true, true, _) => 14,
+            (true, _, _, true) => 16,
+            (_, _, true, true) => 17,
+            (true, _, _, _) => 10,
+            (_, _, true, _) => 11,
+            (_, true, _, _) => 12,
+            (_, _, _, true) => 15,
             _ => 1
         });
     }

@@ -30,7 +30,7 @@ namespace CloudDesktop.Client {
     internal static bool Retryable(Exception error)=>!Terminal(error)&&(error is System.IO.IOException||error is HttpRequestException||error is SocketException||error is WebSocketException||error is TimeoutException||error is OperationCanceledException||(error is PlatformException p&&TransientStatus(p.Status)));
     internal async Task Run(Func<int,CancellationToken,Task> connect,CancellationToken cancellation,TimeSpan?window=null,Func<int,TimeSpan>backoff=null) {
       // Cancellation by the caller or the end of the window both cancel this token.
-      using var deadline=CancellationTokenSource.CreateLinkedTokenSource(cancellation);deadline.CancelAfter(window??TimeSpan.FromSeconds(45));
+      using var deadline=CancellationTokenSource.CreateLinkedTokenSource(cancellation);deadline.CancelAfter(window??TimeSpan.FromSeconds(DefaultWindowSeconds));
       while(true) {
         // The pause also comes before the first attempt. The default is min(5, attempt) seconds:
         // attempt 1 waits 1s, attempt 7 waits 5s.

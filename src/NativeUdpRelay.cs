@@ -181,8 +181,7 @@ internal sealed class NativeUdpRelay : IDisposable
                 // local port are counted and dropped.
                 nativePeer ??= received.RemoteEndPoint;
                 if (!nativePeer.Equals(received.RemoteEndPoint)) { Interlocked.Increment(ref PeerChanges); continue; }
-                var payload = received.Buffer; var packet = Encode(payload, 0);
-                await remote.SendAsync(packet, stop.Token); Interlocked.Increment(ref SentPackets);
+                await remote.SendAsync(Encode(received.Buffer, 0), stop.Token); Interlocked.Increment(ref SentPackets);
             }
         });
         var inbound = Task.Run(async () =>
