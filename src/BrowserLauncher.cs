@@ -45,11 +45,11 @@ static class BrowserLauncher
             diagnostics = document.RootElement.TryGetProperty("diagnostics", out JsonElement value) && value.GetBoolean();
             if (document.RootElement.TryGetProperty("diagnosticProfile", out JsonElement suffix))
             {
-                string value2 = suffix.GetString() ?? "";
+                string profileSuffix = suffix.GetString() ?? "";
                 // The suffix must be 1 to 40 letters, digits, '_' or '-', so it always stays a
                 // single folder name with no separators or dots.
-                if (!Regex.IsMatch(value2, "^[A-Za-z0-9_-]{1,40}\\z")) throw new InvalidOperationException("诊断目录配置无效。");
-                profile = "BrowserProfile-" + value2;
+                if (!Regex.IsMatch(profileSuffix, "^[A-Za-z0-9_-]{1,40}\\z")) throw new InvalidOperationException("诊断目录配置无效。");
+                profile = "BrowserProfile-" + profileSuffix;
             }
         }
         if (!File.Exists(runtime))

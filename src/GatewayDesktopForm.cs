@@ -107,7 +107,7 @@ sealed partial class GatewayDesktopForm : DesktopSessionForm
         // to 1920×1080, and sizes never go below 640×480. The page's requestedSize, resizeDesktop
         // and fitDisplay are replaced only if they exist. Sizes are resent only when the client or
         // the size changes.
-        const string offer = """
+        const string script = """
         if (self === top && location.href === VIEWER_PAGE) {
             const pending = new Map();
             const bridge = window.chrome.webview;
@@ -235,7 +235,7 @@ sealed partial class GatewayDesktopForm : DesktopSessionForm
         // limits are formatted with the invariant culture, and '×' is changed to 'x' to match the
         // form the script splits. The script is registered before Navigate, so it is in place for
         // the first load.
-        await core.AddScriptToExecuteOnDocumentCreatedAsync(offer
+        await core.AddScriptToExecuteOnDocumentCreatedAsync(script
             .Replace("VIEWER_PAGE", JsonSerializer.Serialize(page.AbsoluteUri))
             .Replace("ENABLE_RECONNECT", preferences.Reconnect ? "true" : "false")
             .Replace("SESSION_RESOLUTION", JsonSerializer.Serialize(preferences.Resolution.Replace('×', 'x')))

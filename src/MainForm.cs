@@ -288,15 +288,15 @@ internal sealed class MainForm : Form
         var point = PointToClient(new Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16)));
         // The width of the border band grows with DPI and is never below 4 pixels. At 96 DPI it is
         // 5; at 144 DPI it is 144*5/96 = 7.
-        int handle = Math.Max(4, this.ScreenDpi * 5 / 96);
-        bool left = point.X < handle, right = point.X >= ClientSize.Width - handle;
-        bool top = point.Y < handle, bottom = point.Y >= ClientSize.Height - handle;
+        int border = Math.Max(4, this.ScreenDpi * 5 / 96);
+        bool left = point.X < border, right = point.X >= ClientSize.Width - border;
+        bool top = point.Y < border, bottom = point.Y >= ClientSize.Height - border;
         // Corners are tested before plain edges, so a point within the band on both the left and
         // the top gets the corner code 13 rather than 10 or 12. A point on no edge keeps 1.
-        int x = left ? top ? 13 : bottom ? 16 : 10
+        int hit = left ? top ? 13 : bottom ? 16 : 10
             : right ? top ? 14 : bottom ? 17 : 11
             : top ? 12 : bottom ? 15 : 1;
-        m.Result = (nint)x;
+        m.Result = (nint)hit;
     }
 
     /// <summary>
@@ -491,13 +491,13 @@ internal sealed class MainForm : Form
         avatar.SetBounds(24, 24, 72, 72);
         Ui.Round(avatar, 16);
         var name = Caption(platform.Username, 17, Ui.Text, true);
-        var handle2 = Caption("@" + platform.Username, 10, Ui.Muted);
+        var handle = Caption("@" + platform.Username, 10, Ui.Muted);
         var signed = Caption("● 已登录", 9, Color.MediumSeaGreen);
         signed.BackColor = Color.FromArgb(34, 58, 51);
         signed.TextAlign = ContentAlignment.MiddleCenter;
         signed.Size = new Size(70, 24);
         Ui.Round(signed, 12);
-        profile.Controls.AddRange(new Control[] { avatar, name, handle2, signed });
+        profile.Controls.AddRange(new Control[] { avatar, name, handle, signed });
 
         var change = Ui.Button("更改密码", (_, _) => ChangePassword(), Ui.Card);
         change.TextAlign = ContentAlignment.MiddleLeft;
@@ -538,7 +538,7 @@ internal sealed class MainForm : Form
                     workspace.ClientSize.Height / 8), 0, 80), width, 274);
             profile.SetBounds(0, 0, width, 122);
             name.SetBounds(112, 31, width - 218, 38);
-            handle2.SetBounds(112, 65, width - 218, 27);
+            handle.SetBounds(112, 65, width - 218, 27);
             signed.Location = new Point(width - 94, 48);
             change.SetBounds(0, 142, width, 62);
             logout.SetBounds((width - 98) / 2, 242, 98, 29);
@@ -673,12 +673,12 @@ internal sealed class MainForm : Form
         // Quality options sit three to a row, 28 pixels each, and the base layout already has room
         // for two rows. For example, 7 labels give (7 + 2) / 3 = 3 rows, so the card grows by 28.
         // With 6 or fewer labels it does not grow.
-        int extraPortRows = Math.Max(
+        int extraQualityHeight = Math.Max(
             0,
             (NativeQualityProfile.Labels.Length + 2) / 3 - 2) * 28;
         var card = new Panel
         {
-            Size = new Size(320, 266 + extraPortRows),
+            Size = new Size(320, 266 + extraQualityHeight),
             Location = new Point(32, 48),
             BackColor = Ui.Card
         };
@@ -724,7 +724,7 @@ internal sealed class MainForm : Form
         var qualityLabel = Caption("画质", 9, Ui.Muted);
         qualityLabel.SetBounds(15, 117, 290, 22);
         var qualityOptions = new Panel { BackColor = Ui.Card, AccessibleName = "连接画质" };
-        qualityOptions.SetBounds(15, 139, 290, 58 + extraPortRows);
+        qualityOptions.SetBounds(15, 139, 290, 58 + extraQualityHeight);
         // Set while a failed save puts the previous choice back. Without it, setting Checked on
         // the other buttons would run this handler again and try to save.
         bool savingQuality = false;
@@ -781,7 +781,7 @@ internal sealed class MainForm : Form
         var networkMenu = CreateConnectionMenu();
         var connect = new DesktopActionButton("连接", true, true);
         connect.Enabled = running && nativePath;
-        connect.SetBounds(15, 205 + extraPortRows, 80, 34);
+        connect.SetBounds(15, 205 + extraQualityHeight, 80, 34);
         connect.AccessibleName = "连接，选择连接方式";
         connect.Click += (_, _) => networkMenu.Show(connect, new Point(0, connect.Height + 4));
         // The menu is not a child of the card, so it is disposed together with the card instead.
@@ -795,7 +795,7 @@ internal sealed class MainForm : Form
         }
         var restart = new DesktopActionButton("重启", false, false);
         restart.Click += async (_, _) => await RestartDesktop();
-        restart.SetBounds(103, 205 + extraPortRows, 72, 34);
+        restart.SetBounds(103, 205 + extraQualityHeight, 72, 34);
         // Restart needs both a running desktop and a canRestart value of "true" in any letter
         // case.
         bool restartAllowed = string.Equals(Value("canRestart", ""), "true", StringComparison.OrdinalIgnoreCase);
@@ -803,7 +803,7 @@ internal sealed class MainForm : Form
         if (!restartAllowed) tips.SetToolTip(restart, "当前服务尚未启用员工重启。");
         var refresh = new DesktopActionButton("刷新状态", false, false);
         refresh.Click += async (_, _) => await RefreshDesktop();
-        refresh.SetBounds(183, 205 + extraPortRows, 90, 34);
+        refresh.SetBounds(183, 205 + extraQualityHeight, 90, 34);
         card.Controls.AddRange(new Control[]
         {
             mark, title, specificationLabel, status, device, qualityLabel, qualityOptions, connect, restart, refresh
@@ -823,7 +823,7 @@ internal sealed class MainForm : Form
     /// </summary>
     private void ShowTools()
     {
-        var checking = Ui.Label("系统工具", 20); checking.SetBounds(34, 27, 300, 40);
+        var heading = Ui.Label("系统工具", 20); heading.SetBounds(34, 27, 300, 40);
         var checkCard = new Card { Location = new Point(34, 92), Size = new Size(610, 150) };
         var title = Ui.Label("连接检测", 14); title.SetBounds(24, 20, 400, 35);
         var note = Ui.Label("检查当前网络到公司平台的连通情况。", 10, Ui.Muted); note.SetBounds(24, 66, 500, 26);
@@ -838,15 +838,15 @@ internal sealed class MainForm : Form
         }, Ui.Blue);
         detect.SetBounds(422, 103, 160, 36);
         checkCard.Controls.AddRange(new Control[] { title, note, detect });
-        workspace.Controls.AddRange(new Control[] { checking, checkCard });
+        workspace.Controls.AddRange(new Control[] { heading, checkCard });
 
-        var restart = new Card { Location = new Point(34, 260), Size = new Size(610, 150) };
-        var warning = Ui.Label("文件与剪贴板传输", 14); warning.SetBounds(24, 20, 400, 35);
+        var transferCard = new Card { Location = new Point(34, 260), Size = new Size(610, 150) };
+        var transferTitle = Ui.Label("文件与剪贴板传输", 14); transferTitle.SetBounds(24, 20, 400, 35);
         // The pause state is read once, when the page is built. With no session open the button
         // stays disabled.
         bool canPause = remote?.CanPauseFileTransfers ?? false;
-        var reason = Ui.Label(canPause ? "暂停时，剪贴板复制粘贴一起暂停，桌面仍可操作。" :
-            "当前连接暂不支持暂停传输。", 10, Ui.Muted); reason.SetBounds(24, 66, 550, 26);
+        var transferNote = Ui.Label(canPause ? "暂停时，剪贴板复制粘贴一起暂停，桌面仍可操作。" :
+            "当前连接暂不支持暂停传输。", 10, Ui.Muted); transferNote.SetBounds(24, 66, 550, 26);
         var pause = Ui.Button(remote?.FilesPaused == true ? "继续传输" : "暂停传输", null, Ui.Blue);
         pause.SetBounds(422, 103, 160, 36);
         pause.Enabled = canPause;
@@ -866,8 +866,8 @@ internal sealed class MainForm : Form
             catch { SetNotice("文件传输状态未确认，请重试。", true); }
             finally { if (!pause.IsDisposed) pause.Enabled = remote?.CanPauseFileTransfers ?? false; }
         };
-        restart.Controls.AddRange(new Control[] { warning, reason, pause });
-        workspace.Controls.Add(restart);
+        transferCard.Controls.AddRange(new Control[] { transferTitle, transferNote, pause });
+        workspace.Controls.Add(transferCard);
     }
 
     /// <summary>

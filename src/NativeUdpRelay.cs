@@ -48,13 +48,13 @@ internal sealed class NativeUdpRelay : IDisposable
     internal NativeUdpRelay(int port, JsonElement offer)
     {
         if (offer.GetProperty("version").GetInt32() != 2) throw new InvalidDataException();
-        var value = offer.GetProperty("sessionId").GetString() ?? "";
-        if (!Guid.TryParseExact(value, "D", out var id)) throw new InvalidDataException();
+        var sessionId = offer.GetProperty("sessionId").GetString() ?? "";
+        if (!Guid.TryParseExact(sessionId, "D", out var id)) throw new InvalidDataException();
         // The hex of the "N" form gives the GUID's bytes in text order, not the order
         // Guid.ToByteArray uses.
         session = Convert.FromHexString(id.ToString("N"));
         Username = offer.GetProperty("username").GetString() ?? "";
-        if (Username != "CDU-" + value) throw new InvalidDataException();
+        if (Username != "CDU-" + sessionId) throw new InvalidDataException();
         if (!IPAddress.TryParse(offer.GetProperty("host").GetString() ?? "", out var address) || address.AddressFamily != AddressFamily.InterNetwork)
             throw new InvalidDataException();
         var destinationPort = offer.GetProperty("port").GetInt32();

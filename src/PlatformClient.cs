@@ -36,7 +36,7 @@ public sealed class PlatformClient : IDisposable
     /// <summary>
     /// Throws when signed out instead of returning null.
     /// </summary>
-    internal string QualitySessionToken => token ?? throw new InvalidOperationException("请先登录。");
+    internal string SessionToken => token ?? throw new InvalidOperationException("请先登录。");
     public PlatformClient(string address) {
         api = new Uri(address.TrimEnd('/') + "/", UriKind.Absolute);
         // Rejects embedded credentials, a query or a fragment, and allows plain http only for a
@@ -140,12 +140,12 @@ public sealed class PlatformClient : IDisposable
         var view=await View(cancellation);string context=Hash(token!)+":"+view.GetProperty("connectionEpoch").GetInt64();
         var challenge=await Call("/client/device-challenge",new{purpose="CONNECT"},true,cancellation);
         var connect=await Call("/client/connect",Sign(challenge,"CONNECT",context),true,cancellation);string ticket=connect.GetProperty("ticket").GetString()!;
-        var challenge2=await Call("/client/device-challenge",new{purpose="VALIDATE",ticket},true,cancellation);
+        var validateChallenge=await Call("/client/device-challenge",new{purpose="VALIDATE",ticket},true,cancellation);
         // VALIDATE extends the context with the ticket hash, as in "<tokenhash>:7:<tickethash>".
-        var sig=JsonSerializer.SerializeToElement(Sign(challenge2,"VALIDATE",context+":"+Hash(ticket)));
+        var signed=JsonSerializer.SerializeToElement(Sign(validateChallenge,"VALIDATE",context+":"+Hash(ticket)));
         // A 404 on the native route is re-raised as "native-permit-unavailable". Gateway 404s keep
         // the generic mapping.
-        try{return await Call(native?"/client/native-permit":"/client/gateway-permit",new{ticket,challengeId=sig.GetProperty("challengeId").GetString(),signature=sig.GetProperty("signature").GetString()},true,cancellation);}
+        try{return await Call(native?"/client/native-permit":"/client/gateway-permit",new{ticket,challengeId=signed.GetProperty("challengeId").GetString(),signature=signed.GetProperty("signature").GetString()},true,cancellation);}
         catch(PlatformException exception)when(native&&exception.Status==404){throw new PlatformException(404,"native-permit-unavailable","连接入口尚未开放。");}
     }
     /// <summary>

@@ -138,27 +138,27 @@ public sealed class RdpHost : AxHost {
         dyn.DesktopWidth = width;
         dyn.DesktopHeight = height;
         dyn.ColorDepth = quality.ColorDepth;
-        dynamic s = dyn.AdvancedSettings9;
-        s.RDPPort = port;
-        s.EnableCredSspSupport = true;
+        dynamic advanced = dyn.AdvancedSettings9;
+        advanced.RDPPort = port;
+        advanced.EnableCredSspSupport = true;
         // Scaling is on for every display mode except the one fixed string.
-        s.SmartSizing = preferences.DisplayMode != "原始尺寸";
-        s.RedirectClipboard = true;
-        s.RedirectDrives = false;
-        s.RedirectPrinters = false;
-        s.RedirectPorts = false;
-        s.RedirectSmartCards = false;
-        s.PerformanceFlags = quality.PerformanceFlags;
-        s.ContainerHandledFullScreen = 1;
-        s.DisplayConnectionBar = true;
-        s.PinConnectionBar = true;
-        s.ConnectionBarShowMinimizeButton = true;
-        s.ConnectionBarShowRestoreButton = true;
+        advanced.SmartSizing = preferences.DisplayMode != "原始尺寸";
+        advanced.RedirectClipboard = true;
+        advanced.RedirectDrives = false;
+        advanced.RedirectPrinters = false;
+        advanced.RedirectPorts = false;
+        advanced.RedirectSmartCards = false;
+        advanced.PerformanceFlags = quality.PerformanceFlags;
+        advanced.ContainerHandledFullScreen = 1;
+        advanced.DisplayConnectionBar = true;
+        advanced.PinConnectionBar = true;
+        advanced.ConnectionBarShowMinimizeButton = true;
+        advanced.ConnectionBarShowRestoreButton = true;
         RdpConnectionBar.TrySet(GetOcx(), connectionCaption);
-        s.AuthenticationLevel = 0;
-        s.EnableAutoReconnect = false;
-        s.NetworkConnectionType = quality.NetworkType;
-        s.BandwidthDetection = true;
+        advanced.AuthenticationLevel = 0;
+        advanced.EnableAutoReconnect = false;
+        advanced.NetworkConnectionType = quality.NetworkType;
+        advanced.BandwidthDetection = true;
         try {
             // Hardware mode is set through IRdpExtendedSettings. A control without that interface
             // throws InvalidCastException, and a rejected property throws COMException. Either way

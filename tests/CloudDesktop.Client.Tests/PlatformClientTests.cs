@@ -129,7 +129,7 @@ public class PlatformClientTests(SharedStandIn platform) : IClassFixture<SharedS
         Assert.Equal("POST /api/client/logout", server.Seen().Last());
         Assert.False(client.SignedIn);
         Assert.Equal("", client.Username);
-        Assert.Throws<InvalidOperationException>(() => client.QualitySessionToken);
+        Assert.Throws<InvalidOperationException>(() => client.SessionToken);
         // Signed out, Logout tells the platform nothing.
         var sent = server.Seen().Length;
         await client.Logout();

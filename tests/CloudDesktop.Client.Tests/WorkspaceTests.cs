@@ -156,7 +156,7 @@ public class WorkspaceTests
         using var client = await Navigated(platform.Api);
         using var ui = new UiThread();
         var form = await SignedIn(ui, client);
-        Assert.Equal(HttpStatusCode.OK, await Send(HttpMethod.Post, platform.Api + "/client/logout", client.QualitySessionToken));
+        Assert.Equal(HttpStatusCode.OK, await Send(HttpMethod.Post, platform.Api + "/client/logout", client.SessionToken));
         await ui.Run(() => Find<Button>(form, "刷新状态").PerformClick());
         await ui.Until(() => Texts(form).Contains("登录以使用工作桌面"), "the account page");
         Assert.Equal("账号或密码错误，或登录已失效。", await ui.Run(() => Notice(form)));
@@ -263,7 +263,7 @@ public class WorkspaceTests
         using var client = await Navigated(platform.Api);
         using var ui = new UiThread();
         var form = await SignedIn(ui, client);
-        string token = client.QualitySessionToken;
+        string token = client.SessionToken;
         int returned = 0;
         await ui.Run(() =>
         {
