@@ -407,8 +407,7 @@ internal sealed class MainForm : Form
                     using var brush = new SolidBrush(Ui.Blue);
                     e.Graphics.FillRectangle(brush, 0, 0, 3, button.Height);
                 };
-            var labelFont = new Font("Microsoft YaHei UI", 8.5f);
-            button.Font = labelFont;
+            button.Font = Ui.Font(8.5f);
             button.TextAlign = ContentAlignment.BottomCenter;
             button.Padding = new Padding(0, 0, 0, 5);
             button.ForeColor = name == section ? Ui.Blue : Ui.Muted;
@@ -420,7 +419,7 @@ internal sealed class MainForm : Form
                 new Rectangle(0, 5, button.Width, 29),
                 button.ForeColor,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            button.Disposed += (_, _) => { iconFont.Dispose(); labelFont.Dispose(); };
+            button.Disposed += (_, _) => iconFont.Dispose();
             side.Controls.Add(button);
             y += 66;
         }
@@ -734,7 +733,7 @@ internal sealed class MainForm : Form
             var choice = new RadioButton
             {
                 Text = label,
-                Font = new Font("Microsoft YaHei UI", 8.5f),
+                Font = Ui.Font(8.5f),
                 ForeColor = Ui.Text,
                 AccessibleName = "连接画质 · " + label,
                 Checked = NativeQualityProfile.Label(preferences.Quality) == label

@@ -25,7 +25,7 @@ static class Ui
             Color.FromArgb(245, 246, 249), Color.FromArgb(254, 254, 255), Color.FromArgb(37, 99, 235), Color.FromArgb(27, 31, 39)],
     };
     private static Color[] palette = Palettes["黑暗"];
-    /// <summary>One font per point size, shared by every control the factories build.</summary>
+    /// <summary>One font per point size, shared by every control that is given it, so none is disposed.</summary>
     private static readonly Dictionary<float, Font> Fonts = new();
 
     internal static Color Side => palette[0];
@@ -36,7 +36,7 @@ static class Ui
     internal static Color Blue => palette[5];
     internal static Color Text => palette[6];
 
-    private static Font Font(float size) =>
+    internal static Font Font(float size) =>
         Fonts.TryGetValue(size, out var font) ? font : Fonts[size] = new Font("Microsoft YaHei UI", size);
 
     /// <summary>An auto-sized label in the theme's text colour unless a colour is given.</summary>
